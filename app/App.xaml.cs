@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ElteRel.App
+{
+    public partial class App : Application
+    {
+    }
+}
