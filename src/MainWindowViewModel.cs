@@ -655,13 +655,14 @@ namespace ElteRel
             // For the length of the run the primary button becomes Cancel and the side controls
             // are disabled.
             ApplyChrome();
+            var cancelled = false;
             try
             {
                 await work(_operation.Token).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
             {
-                Detail = T("cancelled");
+                cancelled = true;
                 ShowProgress = false;
             }
             catch (Exception exception)
@@ -683,6 +684,9 @@ namespace ElteRel
                 try
                 {
                     ApplyGate();
+                    // Shown after the gate, which would otherwise replace it with its own detail.
+                    if (cancelled)
+                        Detail = T("cancelled");
                 }
                 catch (Exception exception)
                 {
@@ -794,6 +798,8 @@ namespace ElteRel
             }
 
             var gameFound = GameLocator.IsGameRoot(Settings.GamePath);
+            // The servers tab is offered once the game is found.
+            ShowServerTab = gameFound;
             var gameVersion = gameFound ? GameLocator.ReadNativeVersion(Settings.GamePath!) : null;
             GameVersionText = string.IsNullOrEmpty(gameVersion) ? "—" : gameVersion!;
             GamePathText = string.IsNullOrWhiteSpace(Settings.GamePath) ? T("notSelected") : Settings.GamePath!;
