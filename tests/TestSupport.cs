@@ -219,7 +219,8 @@ namespace ElteRel.Tests
         {
             var path = context.Request.Url!.AbsolutePath.Substring("/feed/".Length);
             Requests.Add(path);
-            MostAtOnce = Math.Max(MostAtOnce, Interlocked.Increment(ref _open));
+            lock (Requests)
+                MostAtOnce = Math.Max(MostAtOnce, ++_open);
             try
             {
                 var body = path == "manifest.json" && !Files.ContainsKey(path)
@@ -246,7 +247,8 @@ namespace ElteRel.Tests
             }
             finally
             {
-                Interlocked.Decrement(ref _open);
+                lock (Requests)
+                    _open--;
             }
         }
     }
