@@ -2,6 +2,7 @@ using ElteRel.Core;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -79,6 +80,18 @@ namespace ElteRel.Tests
             model.RefreshOnActivated();
             Assert.Equal("REPAIR", model.PrimaryLabel);
             Assert.Equal(asked, feed.Requests.Count);
+        }
+
+        [Fact]
+        public async Task FeedAddressAndManifestAreChecked()
+        {
+            Assert.Equal("https://feed.example/manifest.json", FeedAddress.Resolve("  feed.example/manifest.json "));
+            Assert.Null(FeedAddress.Resolve(" "));
+            Assert.Throws<ManifestException>(() => FeedAddress.Parse("ftp://feed.example/manifest.json"));
+            using var feed = Feed.WithModpack();
+            feed.Manifest.Modules[0].Url = "";
+            var error = await Assert.ThrowsAsync<ManifestException>(() => new ManifestClient(new HttpClient()).GetAsync(new Uri(feed.Url), default));
+            Assert.Contains("without an id, folder or url", error.Message);
         }
 
         [Fact]
