@@ -142,10 +142,7 @@ namespace ElteRel.Core
         /// </summary>
         public static string? EvaluateInstalledModpackVersion(string game, ModpackManifest? manifest, InstallRecord? record)
         {
-            var required = manifest is { Modules.Count: > 0 }
-                ? manifest.Modules.Select(m => (m.Id, m.Folder)).ToList()
-                : DefaultRequired.ToList();
-            var installed = required
+            var installed = RequiredModules(manifest)
                 .Select(m => FindInstalledModule(game, m.Id, m.Folder))
                 .Where(m => m != null)
                 .ToList();
@@ -169,9 +166,7 @@ namespace ElteRel.Core
 
         public static IReadOnlyList<WorkshopConflict> FindStaleWorkshopConflicts(string game, string? steamPath, ModpackManifest? manifest)
         {
-            var required = new HashSet<string>(
-                manifest is { Modules.Count: > 0 } ? manifest.Modules.Select(m => m.Id) : DefaultRequiredModuleIds,
-                StringComparer.OrdinalIgnoreCase);
+            var required = new HashSet<string>(RequiredModules(manifest).Select(m => m.Id), StringComparer.OrdinalIgnoreCase);
             return WorkshopFolders(game, steamPath)
                 .SelectMany(ReadModules)
                 .Where(m => required.Contains(m.Id))
@@ -186,6 +181,12 @@ namespace ElteRel.Core
                 Directory.Delete(conflict.Path, true);
             return conflicts.Count;
         }
+
+        /// <summary>
+        /// The manifest's modules, or the default ones while it lists none.
+        /// </summary>
+        private static IEnumerable<(string Id, string Folder)> RequiredModules(ModpackManifest? manifest) =>
+            manifest is { Modules.Count: > 0 } ? manifest.Modules.Select(m => (m.Id, m.Folder)) : DefaultRequired;
 
         /// <summary>
         /// The Workshop content of the Steam folder and of the library the game sits in.
