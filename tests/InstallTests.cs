@@ -11,7 +11,7 @@ namespace ElteRel.Tests
     public class InstallTests
     {
         private static string Armory(Sandbox sandbox) => Path.Combine(sandbox.Game, "Modules", "Draletra_Armory", "ModuleData", "data.xml");
-        private static string Config(Sandbox sandbox) => Path.Combine(sandbox.Game, "bin", "Win64_Shipping_Client", "draletra.cfg");
+        private static string Config(Sandbox sandbox) => sandbox.Bin("draletra.cfg");
 
         [Fact]
         public async Task DownloadInstallsTheModpackWithProgress()

@@ -25,7 +25,7 @@ namespace ElteRel.Tests
                 File.ReadLines(sandbox.LaunchLog).First());
 
             await GameLauncher.CloseGameAsync(default);
-            File.WriteAllText(Path.Combine(sandbox.Game, "bin", "Win64_Shipping_Client", "Bannerlord.exe"), "#!/bin/sh\nexit 1\n");
+            File.WriteAllText(sandbox.Bin("Bannerlord.exe"), "#!/bin/sh\nexit 1\n");
             await Sandbox.Press(model, model.RefreshAllCommand);
             await Sandbox.Press(model, model.PrimaryCommand);
             Assert.Equal(UiText.S.Format("gameClosed"), model.Error);
@@ -60,7 +60,7 @@ namespace ElteRel.Tests
             using var sandbox = new Sandbox();
             using var feed = Feed.WithModpack();
             var model = await sandbox.InstalledAsync(feed);
-            var exe = Path.Combine(sandbox.Game, "bin", "Win64_Shipping_Client", "Bannerlord.exe");
+            var exe = sandbox.Bin("Bannerlord.exe");
             using (Process.Start(exe))
                 await Sandbox.Press(model, model.RefreshAllCommand);
             Assert.Equal("Bannerlord is open", model.Headline);

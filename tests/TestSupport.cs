@@ -41,7 +41,8 @@ namespace ElteRel.Tests
         public string Steam => Path.Combine(Root, "steam");
         public string Game => Path.Combine(Steam, "steamapps", "common", "Mount & Blade II Bannerlord");
         public string DataFile(string name) => Path.Combine(Root, "data", "ElteRel", name);
-        public string LaunchLog => Path.Combine(Game, "bin", "Win64_Shipping_Client", "launch.log");
+        public string Bin(string name) => Path.Combine(Game, "bin", "Win64_Shipping_Client", name);
+        public string LaunchLog => Bin("launch.log");
 
         public void Settings(Action<LauncherSettings> change)
         {
