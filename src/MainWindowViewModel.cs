@@ -529,7 +529,7 @@ namespace ElteRel
             // entries are never counted twice as extras.
             var extraMods = LaunchMods.Where(mod => mod.Selected && !mod.Required).Select(mod => mod.Id);
             var args = LaunchSelection.Build(extraMods, requiredIds);
-            var process = GameLauncher.Launch(Settings.GamePath!, new LaunchSpec { Arguments = args }, join);
+            using var process = GameLauncher.Launch(Settings.GamePath!, new LaunchSpec { Arguments = args }, join);
             // Makes the gate's AlreadyRunning state read as "starting" rather than "game already
             // open".
             _justLaunched = true;
