@@ -289,8 +289,7 @@ namespace ElteRel
             {
                 if (!string.IsNullOrWhiteSpace(Settings.GamePath) && Directory.Exists(Settings.GamePath))
                     return Settings.GamePath!;
-                var found = GameLocator.TryFind();
-                return found?.GamePath ?? GameLocator.TryReadSteamInstall();
+                return GameLocator.TryFind()?.GamePath ?? GameLocator.TryReadSteamInstall();
             }
         }
 
@@ -782,8 +781,7 @@ namespace ElteRel
 
         private void ApplyGate()
         {
-            var decision = CurrentDecision();
-            ApplyDecision(decision);
+            ApplyDecision(CurrentDecision());
         }
 
         private void ApplyDecision(GateDecision decision)
